@@ -1,0 +1,102 @@
+using System.IO;
+using DepositSell;
+using Xunit;
+
+// One test a job, through the plug-in as the host loads it.
+public class JobTests
+{
+    [Fact]
+    public void PluginLoadReadsAndWritesTheConfigFile()
+    {
+        Host.LoadShip("LCSaveFile11");
+        string cfg = File.ReadAllText(Path.Combine(Host.Dir, "BepInEx", "config", "DepositSell.cfg"));
+        Assert.Contains("Blacklist = Gold bar", cfg);
+        Assert.Contains("AllowSmallSellWithVanillaClients = false", cfg);
+        Assert.Equal("gold bar", Assert.Single(Plugin.CfgBlacklist.Value.ToLowerInvariant().Split(',')));
+    }
+
+    [Fact]
+    public void DepositStoresFreeShipScrapAndSparesTheRest()
+    {
+        Host.LoadShip("LCSaveFile12");
+        var bottle = Host.Scrap("Bottles", 30);
+        Host.Scrap("Ring", 50);
+        var held = Host.Scrap("Cup", 20, held: true);
+        var gold = Host.Scrap("Gold bar", 90);
+        var shotgun = Host.Scrap("Shotgun", 40);
+        var outside = Host.Scrap("Vase", 10, outside: true);
+        string text = Host.Type("dep");
+        Assert.StartsWith("Deposited 2 scrap items ($80).\nStored scrap: $80\n(1 held items were skipped.", text);
+        Assert.True(bottle == null);
+        Assert.False(held == null || gold == null || shotgun == null || outside == null);
+    }
+
+    [Fact]
+    public void AllDepositIgnoresTheBlacklist()
+    {
+        Host.LoadShip("LCSaveFile13");
+        Host.Scrap("Gold bar", 90);
+        Assert.StartsWith("Deposited 1 scrap items ($90).\nStored scrap: $90", Host.Type("all deposit"));
+    }
+
+    [Fact]
+    public void SellGoesThroughTheDeskAndLowersTheStoredScrap()
+    {
+        Host.LoadShip("LCSaveFile14", credits: 100);
+        Host.Scrap("Ring", 200);
+        Host.Type("deposit");
+        Host.Company(0.5f);
+        string text = Host.Type("sell $120");
+        Assert.StartsWith("Sold $120 of stored scrap for $60.\nCredits: $160\nQuota: $60 / $130\nStored scrap: $80", text);
+        Assert.Equal("sell", Host.Terminal.lastPlayedClip!.name);
+        Assert.Equal(60, TimeOfDay.Instance.quotaFulfilled);
+    }
+
+    [Fact]
+    public void OvertimeReportsTheBonusNowAndAfterSellingAll()
+    {
+        Host.LoadShip("LCSaveFile15");
+        Host.Scrap("Ring", 300);
+        Host.Type("deposit");
+        TimeOfDay.Instance.quotaFulfilled = 180;
+        TimeOfDay.Instance.daysUntilDeadline = 1;
+        Assert.Equal("Quota: $180 / $130\nDays until deadline: 1\nStored scrap: $300\nOvertime now: $25"
+                     + "\nOvertime if all stored scrap is sold: $85\n\n", Host.Type("ot"));
+    }
+
+    [Fact]
+    public void OrbitSaveAutoDepositsAndTheValueLoadsWithTheShip()
+    {
+        Host.LoadShip("LCSaveFile16");
+        Plugin.CfgAutoDepositDeadline.Value = true;
+        try
+        {
+            TimeOfDay.Instance.daysUntilDeadline = 0;
+            Host.Scrap("Ring", 70);
+            Host.Game.SaveGame();
+        }
+        finally { Plugin.CfgAutoDepositDeadline.Value = false; }
+        Host.LoadShip("LCSaveFile16");
+        Assert.StartsWith("No scrap in the ship to deposit.", Host.Type("deposit"));
+        Assert.Equal("$100\n<color=#FFD84D>$70</color>", Host.Terminal.topRightText.text);
+    }
+
+    [Fact]
+    public void WipeAndResetClearTheStoredScrap()
+    {
+        Host.LoadShip("LCSaveFile17");
+        Host.Scrap("Ring", 70);
+        Host.Type("deposit");
+        Host.Ship.allPlayersDead = true;
+        RoundManager.Instance.DespawnPropsAtEndOfRound();
+        Host.Frames(1);
+        Assert.Equal("$100\n<color=#FFD84D>$0</color>", Host.Terminal.topRightText.text);
+
+        Host.Scrap("Ring", 40);
+        Host.Type("deposit");
+        Host.Game.SaveGame();
+        Host.Game.ResetSavedGameValues();
+        Host.LoadShip("LCSaveFile17");
+        Assert.Equal("$60\n<color=#FFD84D>$0</color>", Host.Terminal.topRightText.text);
+    }
+}

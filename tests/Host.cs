@@ -10,6 +10,9 @@ using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
+// One game runs at a time: the plug-in and the stand-ins keep their state in statics.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 internal static class Host
 {
     internal static readonly string Dir = Path.Combine(Path.GetTempPath(), "depositsell-tests-" + Guid.NewGuid().ToString("N"));
@@ -28,6 +31,8 @@ internal static class Host
         var game = new GameObject("GameNetworkManager") { hideFlags = HideFlags.HideAndDontSave };
         Game = game.AddComponent<GameNetworkManager>();
         Game.isHostingGame = true;
+        // OverworkedUI is a soft dependency: BepInEx loads it before this plug-in.
+        _ = typeof(OverworkedUI.Core.Menu.Scripts.OwUiView).Assembly;
         new GameObject("DepositSell").AddComponent<Plugin>();
     }
 

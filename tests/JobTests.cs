@@ -100,3 +100,43 @@ public class JobTests
         Assert.Equal("$60\n<color=#FFD84D>$0</color>", Host.Terminal.topRightText.text);
     }
 }
+
+public class MenuTests
+{
+    // A save file with $777 credits and $70 stored, as the orbit save writes it.
+    private static void SaveWithStoredScrap(string file)
+    {
+        Host.LoadShip(file, credits: 777);
+        Host.Scrap("Ring", 70);
+        Host.Type("deposit");
+        Host.Game.SaveGame();
+        UnityEngine.SceneManagement.SceneManager.LoadScene("MainMenu");
+    }
+
+    [Fact]
+    public void SaveSlotShowsTheStoredScrapBesideItsStats()
+    {
+        SaveWithStoredScrap("LCSaveFile18");
+        var slot = new UnityEngine.GameObject("Slot").AddComponent<SaveFileUISlot>();
+        slot.fileNum = 17;
+        slot.gameObject.SetActive(false);
+        slot.gameObject.SetActive(true);
+        Host.Frames(200);
+        var stats = slot.transform.Find("StatsText")!.GetComponent<TMPro.TMP_Text>();
+        Assert.Equal("$777\nDays: 0", stats.text);
+        var overlay = stats.transform.Find("DepositSellVirtual")!.GetComponent<TMPro.TMP_Text>();
+        Assert.Equal("<nobr><color=#FFD84D>$70</color></nobr>\n<alpha=#00>Days: 0", overlay.text);
+        Assert.True(overlay.rectTransform.offsetMin.x > 0f);
+    }
+
+    [Fact]
+    public void OverworkedUiSlotGetsACopyOfItsMoneyTextWithTheStoredScrap()
+    {
+        SaveWithStoredScrap("LCSaveFile19");
+        var view = new UnityEngine.GameObject("OwUi").AddComponent<OverworkedUI.Core.Menu.Scripts.OwUiView>();
+        view.AddSaveView("LCSaveFile19");
+        var background = view.transform.Find("SaveHolder/LCSaveFile19/Background")!;
+        Assert.Equal("$777", background.Find("StoredMoney")!.GetComponent<TMPro.TMP_Text>().text);
+        Assert.Equal("$70", background.Find("DepositSellStored")!.GetComponent<TMPro.TMP_Text>().text);
+    }
+}

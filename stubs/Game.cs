@@ -214,6 +214,5 @@ public class DepositItemsDesk : NetworkBehaviour
         Terminal terminal = FindObjectOfType<Terminal>();
         if (terminal != null) terminal.groupCredits = newGroupCredits;
         if (TimeOfDay.Instance != null) TimeOfDay.Instance.quotaFulfilled += itemProfit;
-        StartOfRound.Instance.companyBuyingRate = buyingRate;
     }
 }

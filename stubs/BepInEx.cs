@@ -66,6 +66,17 @@ namespace BepInEx.Configuration
         internal string Section = "", Key = "", Description = "";
         internal object? Default;
         internal abstract object? BoxedValue { get; }
+        public ConfigDefinition Definition => new(Section, Key);
+
+        /// <summary>What a config manager calls with the text a player typed; text that does not convert throws.</summary>
+        public abstract void SetSerializedValue(string value);
+    }
+
+    public sealed class ConfigDefinition
+    {
+        public string Section { get; }
+        public string Key { get; }
+        public ConfigDefinition(string section, string key) { Section = section; Key = key; }
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
@@ -89,6 +100,8 @@ namespace BepInEx.Configuration
         }
 
         internal override object? BoxedValue => value;
+
+        public override void SetSerializedValue(string text) => Value = ConfigFile.Convert<T>(text);
     }
 
     /// <summary>A .cfg file of [Section] headers and "Key = Value" lines, each with its description.</summary>
@@ -120,7 +133,7 @@ namespace BepInEx.Configuration
             T value = defaultValue;
             if (stored.TryGetValue((section, key), out string? text))
             {
-                try { value = (T)TypeDescriptor.GetConverter(typeof(T)).ConvertFromInvariantString(text)!; }
+                try { value = Convert<T>(text); }
                 catch (Exception) { value = defaultValue; }
             }
             var entry = new ConfigEntry<T>(this, value) { Section = section, Key = key, Description = description, Default = defaultValue };
@@ -128,6 +141,12 @@ namespace BepInEx.Configuration
             Save();
             return entry;
         }
+
+        /// <summary>The definitions of the bound settings, as a config manager lists them.</summary>
+        public IEnumerable<ConfigDefinition> Keys => entries.Select(e => e.Definition);
+        public ConfigEntryBase this[ConfigDefinition key] => entries.First(e => e.Section == key.Section && e.Key == key.Key);
+
+        internal static T Convert<T>(string text) => (T)TypeDescriptor.GetConverter(typeof(T)).ConvertFromInvariantString(text)!;
 
         internal void Save()
         {
@@ -149,7 +168,7 @@ namespace BepInEx.Configuration
             File.WriteAllLines(path, lines);
         }
 
-        private static string Format(object? v) => v is bool b ? (b ? "true" : "false") : Convert.ToString(v, CultureInfo.InvariantCulture) ?? "";
+        private static string Format(object? v) => v is bool b ? (b ? "true" : "false") : System.Convert.ToString(v, CultureInfo.InvariantCulture) ?? "";
     }
 }
 

@@ -1,12 +1,18 @@
 /*
  * STAND-IN for Unity Netcode for GameObjects (Unity.Netcode). It cannot be had here, so this is a
  * plain replacement with only the members the plug-in and the game stand-in call: a network manager
- * that starts as host, named messages queued to their receiver and handled on its frame loop, and
- * buffers that really write and read ints and bytes. A message to a peer that is not connected is
- * dropped.
+ * that starts as host or client over TCP on this machine (127.0.0.1, port in Port), named messages
+ * carried to their receiver and handled on its frame loop, and buffers that really write and read
+ * ints and bytes. A message to a peer that is not connected, or for a name with no handler, is
+ * dropped. On the wire a message is its name (a length-prefixed string), then a 4-byte length and
+ * the payload; a message with an empty name tells a new client its id.
  */
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using Unity.Collections;
 using UnityEngine;
 
@@ -19,44 +25,137 @@ namespace Unity.Netcode
         public const ulong ServerClientId = 0;
         public static NetworkManager Singleton { get; private set; } = null!;
 
+        /// <summary>Stand-in for the transport's port on 127.0.0.1; 0 lets the host pick a free one, set here.</summary>
+        public int Port = 7777;
         private readonly List<ulong> clientIds = new();
+        private readonly Dictionary<ulong, TcpClient> peers = new();
+        private TcpListener? listener;
+        private ulong nextClientId = 1;
         public bool IsServer { get; private set; }
         public bool IsListening { get; private set; }
         public bool IsConnectedClient { get; private set; }
         public ulong LocalClientId { get; private set; }
-        public IReadOnlyList<ulong> ConnectedClientsIds => clientIds;
+        public IReadOnlyList<ulong> ConnectedClientsIds { get { lock (peers) return clientIds.ToArray(); } }
         public CustomMessagingManager CustomMessagingManager { get; private set; } = null!;
 
         private void Awake() => Singleton = this;
 
-        /// <summary>This peer becomes the server with itself (id 0) connected.</summary>
+        /// <summary>This peer becomes the server with itself (id 0) connected, and takes clients on Port.</summary>
         public bool StartHost()
         {
             if (IsListening) return false;
+            listener = new TcpListener(IPAddress.Loopback, Port);
+            listener.Start();
+            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
             CustomMessagingManager = new CustomMessagingManager(this);
             IsServer = IsListening = IsConnectedClient = true;
             LocalClientId = ServerClientId;
             clientIds.Add(ServerClientId);
+            TcpListener taking = listener;
+            Run(() => Accept(taking));
+            return true;
+        }
+
+        /// <summary>Connects to the host on Port; IsConnectedClient turns true once the host gives an id.</summary>
+        public bool StartClient()
+        {
+            if (IsListening) return false;
+            var server = new TcpClient { NoDelay = true };
+            try { server.Connect(IPAddress.Loopback, Port); }
+            catch (SocketException) { return false; }
+            CustomMessagingManager = new CustomMessagingManager(this);
+            IsListening = true;
+            lock (peers) peers[ServerClientId] = server;
+            Run(() => Read(server, ServerClientId));
             return true;
         }
 
         public void Shutdown()
         {
             IsServer = IsListening = IsConnectedClient = false;
-            clientIds.Clear();
+            listener?.Stop();
+            listener = null;
+            lock (peers)
+            {
+                foreach (TcpClient peer in peers.Values) peer.Close();
+                peers.Clear();
+                clientIds.Clear();
+            }
         }
 
-        // Hands a message to the connected peer it is for. Only this peer is connected in one
-        // process, and a peer does not send to itself, so nothing leaves it yet.
+        private static void Run(ThreadStart work) => new Thread(work) { IsBackground = true }.Start();
+
+        private void Accept(TcpListener taking)
+        {
+            try
+            {
+                while (true)
+                {
+                    TcpClient client = taking.AcceptTcpClient();
+                    client.NoDelay = true;
+                    ulong id;
+                    lock (peers)
+                    {
+                        id = nextClientId++;
+                        peers[id] = client;
+                        clientIds.Add(id);
+                    }
+                    Deliver("", id, BitConverter.GetBytes(id));
+                    Run(() => Read(client, id));
+                }
+            }
+            catch (Exception e) when (e is SocketException || e is ObjectDisposedException) { }
+        }
+
+        // Queues each message from a peer for the frame loop until the connection ends.
+        private void Read(TcpClient peer, ulong sender)
+        {
+            try
+            {
+                var reader = new BinaryReader(peer.GetStream());
+                while (true)
+                {
+                    string name = reader.ReadString();
+                    byte[] bytes = reader.ReadBytes(reader.ReadInt32());
+                    if (name.Length > 0) CustomMessagingManager.Receive(name, sender, bytes);
+                    else if (!IsServer) { LocalClientId = BitConverter.ToUInt64(bytes, 0); IsConnectedClient = true; }
+                }
+            }
+            catch (Exception e) when (e is IOException || e is ObjectDisposedException || e is InvalidOperationException) { }
+            lock (peers)
+            {
+                if (peers.TryGetValue(sender, out TcpClient? known) && known == peer) { peers.Remove(sender); clientIds.Remove(sender); }
+            }
+            peer.Close();
+            if (!IsServer) IsConnectedClient = false;
+        }
+
+        // Hands a message to the connected peer it is for; a peer does not send to itself.
         internal void Deliver(string name, ulong clientId, byte[] bytes)
         {
-            if (clientId == LocalClientId || !clientIds.Contains(clientId)) return;
+            TcpClient? peer;
+            lock (peers) peers.TryGetValue(clientId, out peer);
+            if (peer == null) return;
+            try
+            {
+                lock (peer)
+                {
+                    var writer = new BinaryWriter(peer.GetStream());
+                    writer.Write(name);
+                    writer.Write(bytes.Length);
+                    writer.Write(bytes);
+                    writer.Flush();
+                }
+            }
+            catch (Exception e) when (e is IOException || e is ObjectDisposedException || e is InvalidOperationException) { }
         }
 
         private void Update()
         {
             if (IsListening) CustomMessagingManager.HandleQueued();
         }
+
+        private void OnDestroy() => Shutdown();
     }
 
     public class CustomMessagingManager

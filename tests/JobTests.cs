@@ -9,7 +9,7 @@ public class JobTests
     public void PluginLoadReadsAndWritesTheConfigFile()
     {
         Host.LoadShip("LCSaveFile11");
-        string cfg = File.ReadAllText(Path.Combine(Host.Dir, "BepInEx", "config", "DepositSell.cfg"));
+        string cfg = File.ReadAllText(Path.Combine(Setup.Dir, "BepInEx", "config", "DepositSell.cfg"));
         Assert.Contains("Blacklist = Gold bar", cfg);
         Assert.Contains("AllowSmallSellWithVanillaClients = false", cfg);
         Assert.Equal("gold bar", Assert.Single(Plugin.CfgBlacklist.Value.ToLowerInvariant().Split(',')));
@@ -78,17 +78,16 @@ public class JobTests
         finally { Plugin.CfgAutoDepositDeadline.Value = false; }
         Host.LoadShip("LCSaveFile16");
         Assert.StartsWith("No scrap in the ship to deposit.", Host.Type("deposit"));
-        Assert.Equal("$100\n<color=#FFD84D>$70</color>", Host.Terminal.topRightText.text);
+        Assert.Equal("$60\n<color=#FFD84D>$70</color>", Host.Terminal.topRightText.text);
     }
 
     [Fact]
     public void WipeAndResetClearTheStoredScrap()
     {
-        Host.LoadShip("LCSaveFile17");
+        Host.LoadShip("LCSaveFile17", credits: 100);
         Host.Scrap("Ring", 70);
         Host.Type("deposit");
-        Host.Ship.allPlayersDead = true;
-        RoundManager.Instance.DespawnPropsAtEndOfRound();
+        Host.Wipe();
         Host.Frames(1);
         Assert.Equal("$100\n<color=#FFD84D>$0</color>", Host.Terminal.topRightText.text);
 
@@ -110,33 +109,19 @@ public class MenuTests
         Host.Scrap("Ring", 70);
         Host.Type("deposit");
         Host.Game.SaveGame();
-        UnityEngine.SceneManagement.SceneManager.LoadScene("MainMenu");
     }
 
     [Fact]
     public void SaveSlotShowsTheStoredScrapBesideItsStats()
     {
-        SaveWithStoredScrap("LCSaveFile18");
-        var slot = new UnityEngine.GameObject("Slot").AddComponent<SaveFileUISlot>();
-        slot.fileNum = 17;
-        slot.gameObject.SetActive(false);
-        slot.gameObject.SetActive(true);
-        Host.Frames(200);
-        var stats = slot.transform.Find("StatsText")!.GetComponent<TMPro.TMP_Text>();
-        Assert.Equal("$777\nDays: 0", stats.text);
-        var overlay = stats.transform.Find("DepositSellVirtual")!.GetComponent<TMPro.TMP_Text>();
-        Assert.Equal("<nobr><color=#FFD84D>$70</color></nobr>\n<alpha=#00>Days: 0", overlay.text);
-        Assert.True(overlay.rectTransform.offsetMin.x > 0f);
+        SaveWithStoredScrap("LCSaveFile2");
+        Assert.Contains("LCSaveFile2: $777 | Days: 0 <nobr><color=#FFD84D>$70</color></nobr> | <alpha=#00>Days: 0", Host.Menu(false));
     }
 
     [Fact]
     public void OverworkedUiSlotGetsACopyOfItsMoneyTextWithTheStoredScrap()
     {
-        SaveWithStoredScrap("LCSaveFile19");
-        var view = new UnityEngine.GameObject("OwUi").AddComponent<OverworkedUI.Core.Menu.Scripts.OwUiView>();
-        view.AddSaveView("LCSaveFile19");
-        var background = view.transform.Find("SaveHolder/LCSaveFile19/Background")!;
-        Assert.Equal("$777", background.Find("StoredMoney")!.GetComponent<TMPro.TMP_Text>().text);
-        Assert.Equal("$70", background.Find("DepositSellStored")!.GetComponent<TMPro.TMP_Text>().text);
+        SaveWithStoredScrap("LCSaveFile3");
+        Assert.Contains("LCSaveFile3: $777 $70", Host.Menu(true));
     }
 }

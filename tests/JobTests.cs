@@ -100,6 +100,27 @@ public class JobTests
     }
 }
 
+public class LoopbackTests
+{
+    [Fact]
+    public void ClientGetsTheStateAndItsCommandsRunOnTheHost()
+    {
+        Host.LoadShip("LCSaveFile20");
+        Host.Scrap("Ring", 70);
+        Host.Type("dep");
+        using var client = new Client();
+        client.Await("top right: $60 | <color=#FFD84D>$70</color>");
+        Host.Set("AllowClientCommands", "true");
+        try
+        {
+            Host.Scrap("Cup", 20);
+            client.Type("dep", "Deposited 1 scrap items ($20).");
+            client.Await("top right: $60 | <color=#FFD84D>$90</color>");
+        }
+        finally { Host.Set("AllowClientCommands", "false"); }
+    }
+}
+
 public class MenuTests
 {
     // A save file with $777 credits and $70 stored, as the orbit save writes it.

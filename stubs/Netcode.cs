@@ -10,6 +10,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -27,7 +28,6 @@ namespace Unity.Netcode
 
         /// <summary>Stand-in for the transport's port on 127.0.0.1; 0 lets the host pick a free one, set here.</summary>
         public int Port = 7777;
-        private readonly List<ulong> clientIds = new();
         private readonly Dictionary<ulong, TcpClient> peers = new();
         private TcpListener? listener;
         private ulong nextClientId = 1;
@@ -35,7 +35,11 @@ namespace Unity.Netcode
         public bool IsListening { get; private set; }
         public bool IsConnectedClient { get; private set; }
         public ulong LocalClientId { get; private set; }
-        public IReadOnlyList<ulong> ConnectedClientsIds { get { lock (peers) return clientIds.ToArray(); } }
+        // The host itself (0) and the clients joined to it; a client lists none.
+        public IReadOnlyList<ulong> ConnectedClientsIds
+        {
+            get { lock (peers) return IsServer ? peers.Keys.Prepend(ServerClientId).ToArray() : Array.Empty<ulong>(); }
+        }
         public CustomMessagingManager CustomMessagingManager { get; private set; } = null!;
 
         private void Awake() => Singleton = this;
@@ -50,7 +54,6 @@ namespace Unity.Netcode
             CustomMessagingManager = new CustomMessagingManager(this);
             IsServer = IsListening = IsConnectedClient = true;
             LocalClientId = ServerClientId;
-            clientIds.Add(ServerClientId);
             TcpListener taking = listener;
             Run(() => Accept(taking));
             return true;
@@ -79,7 +82,6 @@ namespace Unity.Netcode
             {
                 foreach (TcpClient peer in peers.Values) peer.Close();
                 peers.Clear();
-                clientIds.Clear();
             }
         }
 
@@ -98,7 +100,6 @@ namespace Unity.Netcode
                     {
                         id = nextClientId++;
                         peers[id] = client;
-                        clientIds.Add(id);
                     }
                     Deliver("", id, BitConverter.GetBytes(id));
                     Run(() => Read(client, id));
@@ -124,7 +125,7 @@ namespace Unity.Netcode
             catch (Exception e) when (e is IOException || e is ObjectDisposedException || e is InvalidOperationException) { }
             lock (peers)
             {
-                if (peers.TryGetValue(sender, out TcpClient? known) && known == peer) { peers.Remove(sender); clientIds.Remove(sender); }
+                if (peers.TryGetValue(sender, out TcpClient? known) && known == peer) peers.Remove(sender);
             }
             peer.Close();
             if (!IsServer) IsConnectedClient = false;

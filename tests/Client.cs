@@ -47,9 +47,22 @@ internal sealed class Client : IDisposable
         Await(expected);
     }
 
+    // Waits until the host counts this many connections, itself included.
+    internal static void AwaitConnected(int count)
+    {
+        var clock = Stopwatch.StartNew();
+        while (Host.Network.ConnectedClientsIds.Count != count)
+        {
+            if (clock.Elapsed > TimeSpan.FromSeconds(30)) throw new TimeoutException("The host never counted " + count + " connections.");
+            Host.Frames(1);
+            Thread.Sleep(10);
+        }
+    }
+
     public void Dispose()
     {
         process.Kill();
         process.WaitForExit();
+        AwaitConnected(1);
     }
 }

@@ -178,7 +178,7 @@ namespace Unity.Netcode
         // To every connected peer but this one.
         public void SendNamedMessageToAll(string messageName, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
         {
-            foreach (ulong id in new List<ulong>(manager.ConnectedClientsIds))
+            foreach (ulong id in manager.ConnectedClientsIds)
                 if (id != manager.LocalClientId) SendNamedMessage(messageName, id, messageStream, networkDelivery);
         }
 

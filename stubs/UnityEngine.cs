@@ -72,8 +72,7 @@ namespace UnityEngine
             if (obj is GameObject go) go.DestroyTree();
             else if (obj is Component c)
             {
-                if (c is MonoBehaviour mb && mb.awoken) Engine.Send(mb, "OnDestroy");
-                c.destroyed = true;
+                c.Retire();
                 c.gameObject.Components.Remove(c);
             }
             else obj.destroyed = true;
@@ -157,11 +156,7 @@ namespace UnityEngine
         internal void DestroyTree()
         {
             foreach (Transform child in transform.Children.ToArray()) child.gameObject.DestroyTree();
-            foreach (Component c in Components)
-            {
-                if (c is MonoBehaviour mb && mb.awoken) Engine.Send(mb, "OnDestroy");
-                c.destroyed = true;
-            }
+            foreach (Component c in Components) c.Retire();
             transform.SetParent(null, false);
             destroyed = true;
             All.Remove(this);
@@ -174,6 +169,13 @@ namespace UnityEngine
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject.name; set => gameObject.name = value; }
         public T GetComponent<T>() => gameObject.GetComponent<T>();
+
+        // Marks the component destroyed, with OnDestroy for a behaviour that has woken.
+        internal void Retire()
+        {
+            if (this is MonoBehaviour mb && mb.awoken) Engine.Send(mb, "OnDestroy");
+            destroyed = true;
+        }
     }
 
     public class Behaviour : Component

@@ -26,19 +26,15 @@ internal sealed class Client : IDisposable
     // Waits until the client has printed text, and forgets what it printed up to then.
     internal void Await(string text)
     {
-        var clock = Stopwatch.StartNew();
-        while (true)
+        Until(() =>
         {
             lock (output)
             {
-                string shown = output.ToString();
-                int at = shown.IndexOf(text, StringComparison.Ordinal);
-                if (at >= 0) { output.Remove(0, at + text.Length); return; }
-                if (clock.Elapsed > TimeSpan.FromSeconds(30)) throw new TimeoutException("Client never printed " + text + "; it printed:\n" + shown);
+                int at = output.ToString().IndexOf(text, StringComparison.Ordinal);
+                if (at >= 0) output.Remove(0, at + text.Length);
+                return at >= 0;
             }
-            Host.Frames(1);
-            Thread.Sleep(10);
-        }
+        }, () => { lock (output) return "Client never printed " + text + "; it printed:\n" + output; });
     }
 
     internal void Type(string line, string expected)
@@ -48,12 +44,16 @@ internal sealed class Client : IDisposable
     }
 
     // Waits until the host counts this many connections, itself included.
-    internal static void AwaitConnected(int count)
+    internal static void AwaitConnected(int count) =>
+        Until(() => Host.Network.ConnectedClientsIds.Count == count, () => "The host never counted " + count + " connections.");
+
+    // Runs the host's frames until done holds, for 30 seconds at most.
+    private static void Until(Func<bool> done, Func<string> failure)
     {
         var clock = Stopwatch.StartNew();
-        while (Host.Network.ConnectedClientsIds.Count != count)
+        while (!done())
         {
-            if (clock.Elapsed > TimeSpan.FromSeconds(30)) throw new TimeoutException("The host never counted " + count + " connections.");
+            if (clock.Elapsed > TimeSpan.FromSeconds(30)) throw new TimeoutException(failure());
             Host.Frames(1);
             Thread.Sleep(10);
         }

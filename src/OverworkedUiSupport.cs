@@ -58,7 +58,7 @@ namespace DepositSell
             {
                 // Read from disk for each slot added; a missing key gives -1, and both -1 and 0
                 // add nothing.
-                int scrap = ES3.Load("DepositSell_VirtualScrap", internalName, -1);
+                int scrap = ES3.Load(Plugin.SaveKey, internalName, -1);
                 if (scrap <= 0) return; // nothing stored in the file
 
                 var holder = holderField.GetValue(__instance) as GameObject;

@@ -68,7 +68,7 @@ public class Plugin : BaseUnityPlugin
     /// After ParseColor this is always a normalized '#RRGGBB' string, so it can go straight into
     /// rich-text color tags and the state message.
     /// </summary>
-    internal static string ColorTag = "#FFD84D";
+    internal static string ColorTag = DefaultColor;
     private const string DefaultColor = "#FFD84D";
     /// <summary>
     /// Client ids that sent a hello to this host; Net.Setup clears the set on every level load.

@@ -335,7 +335,7 @@ namespace DepositSell
                 yield return null;
                 // A file without this key yields the -1 default, so saves made without the mod
                 // show nothing.
-                try { virt = ES3.Load<int>("DepositSell_VirtualScrap", name, -1); }
+                try { virt = ES3.Load<int>(Plugin.SaveKey, name, -1); }
                 catch { }
 
                 files[name] = new FileEntry

@@ -80,9 +80,9 @@ namespace DepositSell
                 var t = go.GetComponent<TMP_Text>();
                 t.text = Plugin.FormatMoney(scrap, false);
 
-                Color green;
+                Color color;
                 // The color changes only when ColorTag parses as an HTML color.
-                if (ColorUtility.TryParseHtmlString(Plugin.ColorTag, out green)) t.color = green;
+                if (ColorUtility.TryParseHtmlString(Plugin.ColorTag, out color)) t.color = color;
 
                 if (visible)
                 {

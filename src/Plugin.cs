@@ -50,7 +50,7 @@ public class Plugin : BaseUnityPlugin
     internal static string? HostColorTag;
 
     // Config
-    internal static ConfigEntry<bool> CfgAutoDeposit = null!;
+    internal static ConfigEntry<bool> CfgAutoDepositDaily = null!;
     internal static ConfigEntry<bool> CfgAutoDepositDeadline = null!;
     internal static ConfigEntry<bool> CfgGiftContentValue = null!;
     internal static ConfigEntry<string> CfgBlacklist = null!;
@@ -87,7 +87,7 @@ public class Plugin : BaseUnityPlugin
             + "If false, only the 'deposit' terminal command converts scrap. (Host setting)");
         // Stage 2: "AutoDepositAtDayEnd" requires stage 1 and switches the automatic deposit from the deadline day
         //   only to EVERY day, i.e. it also runs at each ordinary orbit save.
-        CfgAutoDeposit = Config.Bind("General", "AutoDepositAtDayEnd", false,
+        CfgAutoDepositDaily = Config.Bind("General", "AutoDepositAtDayEnd", false,
             "Stage 2. Requires AutoDepositOnDeadline to be enabled first. If true, the automatic deposit runs every day "
             + "(at every orbit save), not only on the deadline day. (Host setting)");
         CfgGiftContentValue = Config.Bind("General", "GiftBoxContentValue", true,
@@ -113,15 +113,15 @@ public class Plugin : BaseUnityPlugin
         // without the deadline deposit.
         CfgAutoDepositDeadline.SettingChanged += (_, _) =>
         {
-            if (!CfgAutoDepositDeadline.Value && CfgAutoDeposit.Value) CfgAutoDeposit.Value = false;
+            if (!CfgAutoDepositDeadline.Value && CfgAutoDepositDaily.Value) CfgAutoDepositDaily.Value = false;
         };
-        CfgAutoDeposit.SettingChanged += (_, _) =>
+        CfgAutoDepositDaily.SettingChanged += (_, _) =>
         {
             // Enabling stage 2 alone is reverted. Assigning the value fires this handler again,
             // but the condition is then false, so it stops after one extra round.
-            if (CfgAutoDeposit.Value && !CfgAutoDepositDeadline.Value)
+            if (CfgAutoDepositDaily.Value && !CfgAutoDepositDeadline.Value)
             {
-                CfgAutoDeposit.Value = false;
+                CfgAutoDepositDaily.Value = false;
                 Log.LogWarning("AutoDepositAtDayEnd needs AutoDepositOnDeadline to be enabled first.");
             }
         };
@@ -143,7 +143,7 @@ public class Plugin : BaseUnityPlugin
         SaveSlotDisplay.TryPatch(harmony);
         SaveSlotDisplay.Init(this);
         OverworkedUiSupport.TryPatch(harmony);
-        Log.LogInfo($"{Name} {Version} loaded (autoDeposit: deadline={CfgAutoDepositDeadline.Value}/daily={CfgAutoDeposit.Value}, blacklist: {string.Join(", ", blacklist)})");
+        Log.LogInfo($"{Name} {Version} loaded (autoDeposit: deadline={CfgAutoDepositDeadline.Value}/daily={CfgAutoDepositDaily.Value}, blacklist: {string.Join(", ", blacklist)})");
     }
 
     private static void ParseBlacklist()
@@ -187,7 +187,7 @@ public class Plugin : BaseUnityPlugin
     internal static bool ShouldAutoDeposit()
     {
         if (!CfgAutoDepositDeadline.Value) return false;
-        if (CfgAutoDeposit.Value) return true;
+        if (CfgAutoDepositDaily.Value) return true;
         var tod = TimeOfDay.Instance;
         return tod != null && tod.daysUntilDeadline <= 0;
     }

@@ -581,8 +581,8 @@ namespace DepositSell
                 if (width > room) moneyText = Plugin.FormatMoney(virtualScrap, true);
             }
 
-            var shifter = new StringBuilder();
-            shifter.Append("<nobr><color=")
+            var overlayBuilder = new StringBuilder();
+            overlayBuilder.Append("<nobr><color=")
                 .Append(Plugin.ColorTag)
                 .Append(">")
                 .Append(moneyText)
@@ -590,8 +590,8 @@ namespace DepositSell
             // The following lines are set to zero alpha: they take up their rows but stay
             // invisible, so the money text lines up with the first stats line.
             for (int i = 1; i < lines.Length; i++)
-                shifter.Append("\n<alpha=#00>").Append(lines[i]);
-            string overlayText = shifter.ToString();
+                overlayBuilder.Append("\n<alpha=#00>").Append(lines[i]);
+            string overlayText = overlayBuilder.ToString();
 
             int key = original.GetInstanceID();
             TMP_Text overlay;

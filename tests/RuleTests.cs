@@ -95,7 +95,7 @@ public class RuleTests
         try
         {
             Host.Set("AutoDepositAtDayEnd", "true");
-            Assert.False(Plugin.CfgAutoDeposit.Value);
+            Assert.False(Plugin.CfgAutoDepositDaily.Value);
             Host.Set("AutoDepositOnDeadline", "true");
             Host.Game.SaveGame();
             Assert.StartsWith("Quota: $0 / $130\nDays until deadline: 3\nStored scrap: $0", Host.Type("ot"));
@@ -103,7 +103,7 @@ public class RuleTests
             Host.Game.SaveGame();
             Assert.StartsWith("Quota: $0 / $130\nDays until deadline: 3\nStored scrap: $70", Host.Type("ot"));
             Host.Set("AutoDepositOnDeadline", "false");
-            Assert.False(Plugin.CfgAutoDeposit.Value);
+            Assert.False(Plugin.CfgAutoDepositDaily.Value);
         }
         finally { Host.Set("AutoDepositOnDeadline", "false"); Host.Set("AutoDepositAtDayEnd", "false"); }
     }

@@ -44,8 +44,7 @@ internal static class Net
     {
         // A null string is written like an empty one: length 0 and no bytes.
         var b = Encoding.UTF8.GetBytes(s ?? "");
-        var len = b.Length;
-        w.WriteValueSafe(in len);
+        w.WriteValueSafe(b.Length);
         if (b.Length > 0) w.WriteBytesSafe(b);
     }
 
